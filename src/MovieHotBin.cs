@@ -277,11 +277,11 @@ namespace MovieHotBin
                 string strFileName = (string)fileNameObj;
                 int index = m_destBin.IndexOf('\\');
                 int last = strFileName.LastIndexOf(".xml");
-                int lastSlash = strFileName.LastIndexOf('\\');
+                int lastSlash = strFileName.LastIndexOf(Path.DirectorySeparatorChar);
 
-                string destFilePath = string.Format("{0}\\media\\{1}\\{2}.cmf",
+                string destFilePath = string.Format("{0}{3}media{3}{1}{3}{2}.cmf",
                     m_destBin.Substring(0, index), m_destBin.Substring(index + 1),
-                    strFileName.Substring(lastSlash + 1, last - lastSlash - 1));
+                    strFileName.Substring(lastSlash + 1, last - lastSlash - 1), Path.DirectorySeparatorChar);
 
                 LogMessage(EntryPtMsgType.Information, string.Format("DestFilePath is {0}", destFilePath));
 
@@ -444,7 +444,7 @@ namespace MovieHotBin
                         try
                         {
                             string strOrigFilePath = (string)ite.Key;
-                            string strOrigFileName = string.Format("{0}\\{1}", m_sourceBin, strOrigFilePath);
+                            string strOrigFileName = Path.Combine(m_sourceBin, strOrigFilePath);
                             string strNewFilePath = (string)ite.Value;
                             if (File.Exists(strNewFilePath))
                             {
@@ -561,7 +561,7 @@ namespace MovieHotBin
                 int MediaIn = Convert.ToInt32(mediaSegment.Attributes["MediaIn"].Value);
                 int MediaOut = Convert.ToInt32(mediaSegment.Attributes["MediaOut"].Value);
                 string FileName = mediaSegment.Attributes["FileName"].Value;
-                string SrcFileName = m_sourceBin + "\\" + FileName;
+                string SrcFileName = Path.Combine(m_sourceBin, FileName);
                 EnsureInSourceBin(SrcFileName);
                 string IndexFileName = GetIndexFileName(SrcFileName);
 
@@ -886,9 +886,9 @@ namespace MovieHotBin
                                 string strNewFileName = FileName;
                                 strNewFileName = strNewFileName.Replace('/', '\\');
                                 strNewFileName = strNewFileName.Substring(strNewFileName.LastIndexOf('\\') + 1);
-                                string newFileName = string.Format("{0}\\{1}", destFilePath, strNewFileName);
+                                string newFileName = Path.Combine(destFilePath, strNewFileName);
 
-                                EnsureInSourceBin(string.Format("{0}\\{1}", m_sourceBin, FileName));
+                                EnsureInSourceBin(Path.Combine(m_sourceBin, FileName));
                                 fileMap.Add(FileName, newFileName);
                             }
                         }
@@ -926,8 +926,8 @@ namespace MovieHotBin
                                 strNewFileName = strNewFileName.Replace('/', '\\');
                                 strNewFileName = strNewFileName.Substring(strNewFileName.LastIndexOf('\\') + 1);
 
-                                string origFileName = string.Format("{0}\\{1}", m_sourceBin, strNewFileName);
-                                string newFileName = string.Format("{0}\\{1}", destFilePath, strNewFileName);
+                                string origFileName = Path.Combine(m_sourceBin, strNewFileName);
+                                string newFileName = Path.Combine(destFilePath, strNewFileName);
 
                                 try
                                 {
@@ -952,7 +952,7 @@ namespace MovieHotBin
 
         private void EnsureInSourceBin(string filePath)
         {
-            string baseDir = Path.GetFullPath(m_sourceBin).TrimEnd('\\', '/') + "\\";
+            string baseDir = Path.GetFullPath(m_sourceBin).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(filePath);
             if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
@@ -985,7 +985,7 @@ namespace MovieHotBin
             foreach (string fileName in fileNames)
             {
                 FileInfo fi = new FileInfo(fileName);
-                if (fi.Extension != "xml")
+                if (fi.Extension != ".xml")
                 {
                     continue;
                 }
