@@ -31,19 +31,24 @@ namespace GrassValley.Mseries.MediaMgr
 
         public bool AssetExists(string assetName)
         {
-            return Directory.Exists(GetFolder(assetName) + ".cmf");
+            return Directory.Exists(GetAssetFolder(assetName));
         }
 
         public object CreateEditor(string assetName)
         {
-            string assetFolder = GetFolder(assetName) + ".cmf";
+            string assetFolder = GetAssetFolder(assetName);
             Directory.CreateDirectory(assetFolder);
             return new LocalEditor(assetFolder);
         }
 
         public void DeleteAsset(string assetName)
         {
-            Directory.Delete(GetFolder(assetName) + ".cmf", true);
+            Directory.Delete(GetAssetFolder(assetName), true);
+        }
+
+        private static string GetAssetFolder(string assetName)
+        {
+            return GetFolder(assetName) + ".cmf";
         }
 
         // "edl/cmf//local/<volume>/<path>" is the folder <volume>/media/<path>

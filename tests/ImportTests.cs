@@ -13,6 +13,11 @@ namespace MovieHotBin.Tests
         private static readonly string TimecodeTrack = TestBin.Track("PdrTimeCodeTrack", "", "", "<TimecodeSegment DropFrame=\"1\" />");
         private static readonly string DvTrack = TestBin.Track("PdrDvcpro25Track", "News.dv");
 
+        private static string AudioTrack(string fileName)
+        {
+            return TestBin.Track("PdrAudioTrack", fileName, "SampleSize=\"24\" SampleRate=\"48000\"", "<AudioSegment AudioFormat=\"Pcm\" />");
+        }
+
         [Fact]
         public void MovieXmlBecomesAMovieInTheDestinationBin()
         {
@@ -20,8 +25,8 @@ namespace MovieHotBin.Tests
             string xmlFile = TestBin.DropMovie("import", "News", new[] { "News.dv", "News.m2v", "News_1.wav", "News_2.wav" },
                 TimecodeTrack, DvTrack,
                 TestBin.Track("PdrMpegStdDefVideoTrack", "News.m2v", "", "<MpegSegment MpegCompressionType=\"D10\" />"),
-                TestBin.Track("PdrAudioTrack", "News_1.wav", "SampleSize=\"24\" SampleRate=\"48000\"", "<AudioSegment AudioFormat=\"Pcm\" />"),
-                TestBin.Track("PdrAudioTrack", "News_2.wav", "SampleSize=\"24\" SampleRate=\"48000\"", "<AudioSegment AudioFormat=\"Pcm\" />"));
+                AudioTrack("News_1.wav"),
+                AudioTrack("News_2.wav"));
 
             hotBin.FindNewFiles();
 
@@ -82,7 +87,7 @@ namespace MovieHotBin.Tests
         {
             HotBin hotBin = TestBin.Create("failed", new LocalXfrQueue());
             string xmlFile = TestBin.DropMovie("failed", "News", new[] { "News.dv" }, DvTrack,
-                TestBin.Track("PdrAudioTrack", "Missing.wav", "SampleSize=\"24\" SampleRate=\"48000\"", "<AudioSegment AudioFormat=\"Pcm\" />"));
+                AudioTrack("Missing.wav"));
 
             string log = TestBin.CaptureLog(() => TestBin.CallPrivate(hotBin, "ImportFile", xmlFile));
 

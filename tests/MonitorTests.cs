@@ -22,8 +22,7 @@ namespace MovieHotBin.Tests
         public void MonitorImportsEachNewMovieOnceAndTakesTheOldXmlAsSeen()
         {
             HotBin hotBin = TestBin.Create("monitor", new LocalXfrQueue());
-            string[] oldMedia = new[] { "Old.dv" };
-            string oldXml = TestBin.DropMovie("monitor", "Old", oldMedia, TestBin.Track("PdrDvcpro25Track", "Old.dv"));
+            string oldXml = TestBin.DropMovie("monitor", "Old", new[] { "Old.dv" }, TestBin.Track("PdrDvcpro25Track", "Old.dv"));
             TestBin.CallPrivate(hotBin, "GetLastCreatedFileInfo");
 
             string log = TestBin.CaptureLog(() =>
