@@ -6,6 +6,7 @@ using Interop.IndexFileGenerator;
 using System.Collections;
 using System.Threading;
 using System.Diagnostics;
+using System.Security;
 using Microsoft.Win32;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.TransferQueue;
@@ -180,7 +181,7 @@ namespace MovieHotBin
         public void FindNewFiles()
         {
             int nDoneFiles = m_doneFiles.Count;
-            string[] arrDoneFiles = null;
+            string[] arrDoneFiles = new string[0];
             DateTime lastCreateTimeBackup = m_lastCreateTime;
             string lastCreateFileBackup = m_lastCreateFile;
 
@@ -191,6 +192,7 @@ namespace MovieHotBin
                 m_doneFiles.RemoveRange(0, nDoneFiles);
             }
 
+            DateTime listTime = DateTime.Now;
             string[] fileNames = Directory.GetFiles(m_sourceBin);
             bool processedFile = false;
             foreach (string fileName in fileNames)
@@ -265,7 +267,7 @@ namespace MovieHotBin
                 
                 if (!processedFile)
                 {
-                    m_lastCreateTime = DateTime.Now;
+                    m_lastCreateTime = listTime;
                 }
             }
         }
@@ -303,7 +305,7 @@ namespace MovieHotBin
                     FileStream fs;
                     try
                     {
-                        fs = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        fs = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                         fs.Close();
                     }
                     catch (Exception)
@@ -376,6 +378,12 @@ namespace MovieHotBin
                     movieEditor = null;
 
                     IsImportSuccessful = true;
+                }
+                else
+                {
+                    //movie already exists, keep it and quit the import
+                    assetName = string.Empty;
+                    throw new Exception(string.Format("Destination already contains movie {0}. Will not import {1}", strMovieName, xmlFileName));
                 }
 
                 //Delete the xml file after un-locking movie asset CMF file
@@ -452,8 +460,9 @@ namespace MovieHotBin
                                 LogMessage(EntryPtMsgType.Information, string.Format("Clean up media file from {0} to {1}.", strNewFilePath, strOrigFileName));
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            LogMessage(EntryPtMsgType.Error, string.Format("Failed to clean up media file {0}. Ex: {1}", ite.Value, ex.Message));
                             continue;
                         }
                     }
@@ -499,7 +508,7 @@ namespace MovieHotBin
                 int MarkOut = Convert.ToInt32(movieElem.Attributes["MarkOut"].Value);
 
                 // Create Movie header
-                string strMovieHeader = string.Format("<Movie MovieName=\"{0}\" MarkIn=\"{1}\" MarkOut=\"{2}\" VideoFormat=\"{3}\">", strMovieName, MarkIn, MarkOut, strVideoFormat);
+                string strMovieHeader = string.Format("<Movie MovieName=\"{0}\" MarkIn=\"{1}\" MarkOut=\"{2}\" VideoFormat=\"{3}\">", SecurityElement.Escape(strMovieName), MarkIn, MarkOut, strVideoFormat);
                 strMovieHeader += "<Attributes Construction=\"StreamConstruction\" />";
 
                 // Extract the Track
@@ -554,7 +563,7 @@ namespace MovieHotBin
                 string strTrackLabel = string.Empty;
                 if (trackNode.Attributes["TrackLabel"] != null)
                 {
-                    strTrackLabel = trackNode.Attributes["TrackLabel"].Value;
+                    strTrackLabel = SecurityElement.Escape(trackNode.Attributes["TrackLabel"].Value);
                 }
                 // Extract the MediaSegment
                 XmlNode mediaSegment = trackNode.SelectSingleNode("./ns:Segment/ns:MediaSegment", nsmgr);
@@ -833,7 +842,7 @@ namespace MovieHotBin
             try
             {
                 // Determine the track type (PdrTimeCodeTrack, PdrAncillaryDataTrack, PdrAudioTrack, PdrDvcpro25Track, 
-                // PdrDvcpro50Track, PdrDvcproHdTrack, PdrMpegStdDefVideoTrack, PdrMpegHiDefVideoTrack, PdrDnxHdVideoTrack, PdrAvciVideoTrack)
+                // PdrDvcpro50Track, PdrDvcproHdTrack, PdrMpegStdDefVideoTrack, PdrMpegHiDefVideoTrack, PdrDnxHdVideoTrack, PdrAvciVideoTrack, PdrAvcVideoTrack)
                 string trackType = trackNode.Attributes["TrackType"].Value;
 
                 // Create the Track element
@@ -846,7 +855,7 @@ namespace MovieHotBin
                 else if (trackType == "PdrAncillaryDataTrack" || trackType == "PdrAudioTrack" || 
                     trackType == "PdrDvcpro25Track" || trackType == "PdrDvcpro50Track" || trackType == "PdrDvcproHdTrack" ||
                     trackType == "PdrMpegStdDefVideoTrack" || trackType == "PdrMpegHiDefVideoTrack" ||
-                    trackType == "PdrDnxHdVideoTrack" || trackType == "PdrAvciVideoTrack")
+                    trackType == "PdrDnxHdVideoTrack" || trackType == "PdrAvciVideoTrack" || trackType == "PdrAvcVideoTrack")
                 {
                     strTrackXml = BuildTrackXml(trackType, nsmgr, idxFileGen, xmlDoc, trackNode, strVideoFormat, fileMap);
                 }

@@ -42,6 +42,23 @@ namespace MovieHotBin.Tests
         }
 
         [Fact]
+        public void FindNewFilesImportsANewXmlWithTheTimeOfTheLastOne()
+        {
+            HotBin hotBin = TestBin.Create("sametime", new LocalXfrQueue());
+            DateTime createTime = DateTime.Now.AddMinutes(-1);
+            string lastXml = TestBin.DropMovie("sametime", "Last", new[] { "Last.dv" }, TestBin.Track("PdrDvcpro25Track", "Last.dv"));
+            File.SetLastWriteTime(lastXml, createTime);
+            TestBin.CallPrivate(hotBin, "GetLastCreatedFileInfo");
+            string sameXml = TestBin.DropMovie("sametime", "Same", new[] { "Same.dv" }, TestBin.Track("PdrDvcpro25Track", "Same.dv"));
+            File.SetLastWriteTime(sameXml, createTime);
+
+            hotBin.FindNewFiles();
+
+            TestBin.WaitFor(() => !File.Exists(sameXml));
+            Assert.True(File.Exists(lastXml));
+        }
+
+        [Fact]
         public void FindNewFilesPurgesOldXmlButNotReadOnly()
         {
             HotBin hotBin = TestBin.Create("purge", new LocalXfrQueue());

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security;
 using System.Threading;
 using GrassValley.Mseries.AppServer;
 using GrassValley.Mseries.TransferQueue;
@@ -83,7 +84,7 @@ namespace MovieHotBin.Tests
             }
             string xmlFile = Path.Combine(SourceBin(name), movieName + ".xml");
             File.WriteAllText(xmlFile, string.Format("<XML xmlns=\"PdrDB__1.0\"><Header Version=\"1.0\" /><Data><Movie MovieName=\"{0}\" MarkIn=\"0\" MarkOut=\"10\" VideoFormat=\"525i\">{1}</Movie></Data></XML>",
-                movieName, string.Concat(tracks)));
+                SecurityElement.Escape(movieName), string.Concat(tracks)));
             return xmlFile;
         }
 
