@@ -47,8 +47,8 @@ namespace MovieHotBin
             }
             m_sourceBin = (string)Registry.GetValue(RegKeyXmlImport, "SrcBin", "");
             m_destBin = (string)Registry.GetValue(RegKeyXmlImport, "DstBin", "");
-            m_fileDelIntvl = (int)Convert.ToInt32(Registry.GetValue(RegKeyXmlImport, "DelInterval", 0));
-            m_newFileIntvl = (int)Convert.ToInt32(Registry.GetValue(RegKeyXmlImport, "PollInterval", 0));
+            m_fileDelIntvl = Convert.ToInt32(Registry.GetValue(RegKeyXmlImport, "DelInterval", 0));
+            m_newFileIntvl = Convert.ToInt32(Registry.GetValue(RegKeyXmlImport, "PollInterval", 0));
             if (m_sourceBin == "" || m_destBin == "" || m_fileDelIntvl == 0 || m_newFileIntvl == 0)
             {
                 LogMessageAndThrowException("GrassValley XML Movie Import failed to start because it has not been configured correctly.");
@@ -326,7 +326,7 @@ namespace MovieHotBin
             }
             catch (Exception e)
             {
-                LogMessage(EntryPtMsgType.Error, string.Format("ImportFile({0}) exception. Ex: {1}", (string)fileNameObj, e.Message));
+                LogMessage(EntryPtMsgType.Error, string.Format("ImportFile({0}) exception. Ex: {1}", fileNameObj, e.Message));
             }
         }
 
