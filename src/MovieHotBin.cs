@@ -143,7 +143,7 @@ namespace MovieHotBin
         {
             try
             {
-                int nXferXqueueRetries = 0;
+                int nXferQueueRetries = 0;
                 while (!m_stopImportMonitorFlag)
                 {
                     Thread.Sleep(m_newFileIntvl);
@@ -152,12 +152,12 @@ namespace MovieHotBin
                     {
                         //Movie Hotbin is starting with DirectDB setting. XferQueueService has not been started.
                         //Wait for a while to find the same as xfer queue is not avaialble
-                        if (nXferXqueueRetries == 10)
+                        if (nXferQueueRetries == 10)
                         {
                             LogMessage(EntryPtMsgType.Error, "XfrQueue is not initialized. GrassValley XML Movie Inport Service failed.");
                             StopImportMonitor();
                         }
-                        nXferXqueueRetries++;
+                        nXferQueueRetries++;
                         continue;
                     }
 
@@ -289,8 +289,8 @@ namespace MovieHotBin
 
                 if (Directory.Exists(destFilePath))
                 {
-                    FileInfo[] catchProdInfo = new DirectoryInfo(destFilePath).GetFiles();
-                    if (catchProdInfo.Length > 0)
+                    FileInfo[] destFiles = new DirectoryInfo(destFilePath).GetFiles();
+                    if (destFiles.Length > 0)
                     {
                         //movie already exists, quit the import
                         throw new Exception(string.Format("Destination aleady contains clip {0}. Will not import {1}",
