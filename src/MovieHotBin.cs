@@ -300,8 +300,7 @@ namespace MovieHotBin
 
                 while (!m_stopImportMonitorFlag)
                 {
-                    bool fileLockedForWrite;
-                    fileLockedForWrite = false;
+                    bool fileLockedForWrite = false;
                     FileStream fs;
                     try
                     {
@@ -753,11 +752,10 @@ namespace MovieHotBin
                 {
                     string strTrackType = string.Empty;
                     string strSpecificTrackSegment = string.Empty;
-                    int nSampleSize = SampleSize;
                     strTrackType = "FileTypeAvciVideo";
                     strSpecificTrackSegment = string.Format("<AvciSegment AspectRatio=\"{0}\"><AvciParameters Class=\"{1}\" /></AvciSegment>", AspectRatio, (SampleSize / 1000000));
                     string strTrackSegment = string.Format("<MediaSegment FileType=\"{0}\" MediaIn=\"{1}\" MediaOut=\"{2}\" FileName=\"{3}\" IndexFileName=\"{4}\" SampleRate=\"{5}\" SampleSize=\"{6}\" VideoFormat=\"{7}\">{8}</MediaSegment>",
-                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, nSampleSize, strVideoFormat, strSpecificTrackSegment);
+                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, SampleSize, strVideoFormat, strSpecificTrackSegment);
                     string strSegment = string.Format("<Segment Duration=\"{0}\" StartPosition=\"0\">{1}</Segment>", MediaOut - MediaIn, strTrackSegment);
                     if (strTrackLabel.Length == 0)
                     {
@@ -772,11 +770,10 @@ namespace MovieHotBin
                 {
                     string strTrackType = string.Empty;
                     string strSpecificTrackSegment = string.Empty;
-                    int nSampleSize = SampleSize;
                     strTrackType = "FileTypeAvcVideo";
                     strSpecificTrackSegment = string.Format("<AvcSegment AspectRatio=\"{0}\">{1}</AvcSegment>",  AspectRatio, AvcParams);
                     string strTrackSegment = string.Format("<MediaSegment FileType=\"{0}\" MediaIn=\"{1}\" MediaOut=\"{2}\" FileName=\"{3}\" IndexFileName=\"{4}\" SampleRate=\"{5}\" SampleSize=\"{6}\" VideoFormat=\"{7}\">{8}</MediaSegment>",
-                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, nSampleSize, strVideoFormat, strSpecificTrackSegment);
+                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, SampleSize, strVideoFormat, strSpecificTrackSegment);
                     string strSegment = string.Format("<Segment Duration=\"{0}\" StartPosition=\"0\">{1}</Segment>", MediaOut - MediaIn, strTrackSegment);
                     if (strTrackLabel.Length == 0)
                     {
@@ -791,11 +788,10 @@ namespace MovieHotBin
                 {
                     string strTrackType = string.Empty;
                     string strSpecificTrackSegment = string.Empty;
-                    int nSampleSize = SampleSize;
                     strTrackType = "FileTypeDnxHdVideo";
                     strSpecificTrackSegment = string.Format("<DnxHdSegment AspectRatio=\"{0}\">{1}</DnxHdSegment>",  AspectRatio, DnxHdParams);
                     string strTrackSegment = string.Format("<MediaSegment FileType=\"{0}\" MediaIn=\"{1}\" MediaOut=\"{2}\" FileName=\"{3}\" IndexFileName=\"{4}\" SampleRate=\"{5}\" SampleSize=\"{6}\" VideoFormat=\"{7}\">{8}</MediaSegment>",
-                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, nSampleSize, strVideoFormat, strSpecificTrackSegment);
+                        strTrackType, MediaIn, MediaOut, FileName, IndexFileName, SampleRate, SampleSize, strVideoFormat, strSpecificTrackSegment);
                     string strSegment = string.Format("<Segment Duration=\"{0}\" StartPosition=\"0\">{1}</Segment>", MediaOut - MediaIn, strTrackSegment);
                     if (strTrackLabel.Length == 0)
                     {
@@ -892,8 +888,7 @@ namespace MovieHotBin
                             FileName = mediaSegment.Attributes["FileName"].Value;
                             if (FileName.Length != 0)
                             {
-                                string strNewFileName = FileName;
-                                strNewFileName = strNewFileName.Replace('/', '\\');
+                                string strNewFileName = FileName.Replace('/', '\\');
                                 strNewFileName = strNewFileName.Substring(strNewFileName.LastIndexOf('\\') + 1);
                                 string newFileName = Path.Combine(destFilePath, strNewFileName);
 
@@ -931,8 +926,7 @@ namespace MovieHotBin
                             if (FileName.Length != 0)
                             {
                                 //need to change file name with removing the source directory info and add the destination directory info
-                                string strNewFileName = FileName;
-                                strNewFileName = strNewFileName.Replace('/', '\\');
+                                string strNewFileName = FileName.Replace('/', '\\');
                                 strNewFileName = strNewFileName.Substring(strNewFileName.LastIndexOf('\\') + 1);
 
                                 string origFileName = Path.Combine(m_sourceBin, strNewFileName);
